@@ -44,9 +44,9 @@ namespace VelmeRio
         private IconButton _btnOcr; private PdfQuality _quality;
         private int _estimateVersion;
         /// <summary>
-        /// Indexed by the PdfQuality value, so the enum order must stay Fast, Balanced, Print.
+        /// Indexed by the PdfQuality value: Original, Balanced, Small.
         /// </summary>
-        private readonly long?[] _sizes = new long?[3];    // Fast, Balanced, Print - estimated bytes for the current pages
+        private readonly long?[] _sizes = new long?[3];    // Original, Balanced, Small - estimated bytes for the current pages
         private string _estimateKey = "";                  // page identities + count the cached sizes belong to
         private bool _ocrReady; private string _ocrWhy = "";
         private TextBox _txtLog; private IconButton _btnVerbose, _btnCopyLog, _btnSaveLog, _btnOpenLogs, _btnClearLog;
@@ -499,7 +499,7 @@ namespace VelmeRio
             _cbPaper.SelectedIndex = Clamp(_cfg.GetInt("Paper", 0), 3);
             _btnDriver.Checked = _cfg.GetBool("DriverUi", false);
             _btnVerbose.Checked = _cfg.GetBool("Verbose", false);
-            _quality = (PdfQuality)Clamp(_cfg.GetInt("PdfQuality", (int)PdfQuality.Fast), 2);
+            _quality = (PdfQuality)Clamp(_cfg.GetInt("PdfQuality", (int)PdfQuality.Small), 2);
             _btnOcr.Checked = _cfg.GetBool("Ocr", false);
             // When "ShowLog" was never written, the older "ShowDebug" value decides whether the
             // log is shown.
@@ -577,7 +577,7 @@ namespace VelmeRio
             {
                 _profiles.Add(new ScanProfile { Name = Strings.Get("def_docs"), Source = PaperSource.Feeder, Color = ColorMode.Gray, Dpi = 200 });
                 _profiles.Add(new ScanProfile { Name = Strings.Get("def_duplex"), Source = PaperSource.Duplex, Color = ColorMode.Gray, Dpi = 200 });
-                _profiles.Add(new ScanProfile { Name = Strings.Get("def_photo"), Source = PaperSource.Platen, Color = ColorMode.Color, Dpi = 300 });
+                _profiles.Add(new ScanProfile { Name = Strings.Get("def_photo"), Source = PaperSource.Glass, Color = ColorMode.Color, Dpi = 300 });
                 SaveProfiles();
             }
             else for (int i = 1; i <= count; i++)
@@ -599,11 +599,11 @@ namespace VelmeRio
             _cfg.Set("ProfileCount", _profiles.Count); _cfg.Save();
         }
 
-        static string SourceIcon(PaperSource s) { return s == PaperSource.Duplex ? "duplex" : (s == PaperSource.Platen ? "platen" : "feeder"); }
+        static string SourceIcon(PaperSource s) { return s == PaperSource.Duplex ? "duplex" : (s == PaperSource.Glass ? "platen" : "feeder"); }
 
         string Summary(ScanProfile p)
         {
-            string src = Strings.Get(p.Source == PaperSource.Platen ? "src_glass" : (p.Source == PaperSource.Duplex ? "src_duplex" : "src_feeder"));
+            string src = Strings.Get(p.Source == PaperSource.Glass ? "src_glass" : (p.Source == PaperSource.Duplex ? "src_duplex" : "src_feeder"));
             string col = Strings.Get(p.Color == ColorMode.Color ? "col_color" : (p.Color == ColorMode.Gray ? "col_gray" : "col_bw"));
             string pap = p.Paper == PaperSize.Max ? Strings.Get("paper_max") : p.Paper.ToString();
             return (p.HasDevice ? p.DeviceName : Strings.Get("profile_any_scanner")) + " · " + src + " · " + col + " · " + p.Dpi + " DPI · " + pap;
@@ -708,7 +708,7 @@ namespace VelmeRio
         void AddProfile()
         {
             ScanSettings cur = CurrentSettings();
-            string suggest = Strings.Get(cur.Source == PaperSource.Platen ? "src_glass" : (cur.Source == PaperSource.Duplex ? "src_duplex" : "src_feeder"))
+            string suggest = Strings.Get(cur.Source == PaperSource.Glass ? "src_glass" : (cur.Source == PaperSource.Duplex ? "src_duplex" : "src_feeder"))
                 + ", " + Strings.Get(cur.Color == ColorMode.Color ? "col_color" : (cur.Color == ColorMode.Gray ? "col_gray" : "col_bw")).ToLowerInvariant()
                 + " " + cur.Dpi;
             string name = Dialogs.Ask(this, Strings.Get("tip_add_profile"), Strings.Get("profile_name"), suggest, Strings.Get("w_save"), "save", Strings.Get("w_cancel"));
@@ -994,13 +994,12 @@ namespace VelmeRio
             if (error == null) { SetStatus(Strings.F("done", added), "ok"); return; }
             ScanException se = error as ScanException;
             // Exceptions that are not ScanException are classed as cancel or protocol errors.
-            ScanErrorKind kind = se != null ? se.Kind : (error is OperationCanceledException ? ScanErrorKind.Canceled : ScanErrorKind.Protocol);
+            ScanErrorKind kind = se != null ? se.Kind : (error is OperationCanceledException ? ScanErrorKind.Canceled : ScanErrorKind.Failed);
             Log.W("app", "scan ended: " + kind + " - " + error.Message);
             // Cancelling is reported as a normal end, together with the number of pages kept.
             if (kind == ScanErrorKind.Canceled) { SetStatus(Strings.Get("err_Canceled") + (added > 0 ? " " + Strings.F("done", added) : ""), "ok"); return; }
-            // A jam or an open cover is shown as something the user can fix; every other error as
-            // blocking.
-            string tone = (kind == ScanErrorKind.Jam || kind == ScanErrorKind.CoverOpen) ? "review" : "blocking";
+            // A jam is shown as something the user can fix; every other error as blocking.
+            string tone = kind == ScanErrorKind.PaperJam ? "review" : "blocking";
             SetStatus(Strings.Get("err_" + kind), tone);
             Say(tone, tone == "review" ? "alert" : "x-circle", Strings.Get("err_" + kind) + (added > 0 ? "  " + Strings.F("done", added) + "." : "") + "   " + Strings.Get("details") + ": " + error.Message);
         }
@@ -1042,15 +1041,15 @@ namespace VelmeRio
         internal void ShowPhase(ScanPhase phase, int page, int seconds)
         {
             if (_ghost != null)
-                _ghost.Caption = (phase == ScanPhase.PageTaken || phase == ScanPhase.NextPageDown)
+                _ghost.Caption = (phase == ScanPhase.Scanning || phase == ScanPhase.WaitingForNextPage)
                     ? Strings.F("page_n", Math.Max(1, page)) + "…" : Strings.Get("scanning_tile");
             switch (phase)
             {
                 case ScanPhase.Connecting: SetStatus(Strings.Get("connecting"), "review"); break;
-                case ScanPhase.BusyFor: SetStatus(Strings.F("busy", seconds), "review"); break;
-                case ScanPhase.PageTaken: SetStatus(Strings.F("scanning", page), "review"); break;
-                case ScanPhase.NextPageDown: SetStatus(Strings.Get("next"), "review"); break;
-                case ScanPhase.Stitching: SetStatus(Strings.Get("finishing"), "review"); break;
+                case ScanPhase.ScannerBusy: SetStatus(Strings.F("busy", seconds), "review"); break;
+                case ScanPhase.Scanning: SetStatus(Strings.F("scanning", page), "review"); break;
+                case ScanPhase.WaitingForNextPage: SetStatus(Strings.Get("next"), "review"); break;
+                case ScanPhase.Finishing: SetStatus(Strings.Get("finishing"), "review"); break;
             }
         }
 
@@ -1194,7 +1193,7 @@ namespace VelmeRio
             if (_pages.Count == 0) return;
             List<ScannedPage> pages = _pages.ToList();          // copy: the pages list changes on the UI thread
             // The level in use first, so the number on the toolbar arrives even if the rest takes longer.
-            List<PdfQuality> order = new[] { _quality }.Concat(new[] { PdfQuality.Fast, PdfQuality.Balanced, PdfQuality.Print }.Where(delegate(PdfQuality q) { return q != _quality; })).ToList();
+            List<PdfQuality> order = new[] { _quality }.Concat(new[] { PdfQuality.Small, PdfQuality.Balanced, PdfQuality.Original }.Where(delegate(PdfQuality q) { return q != _quality; })).ToList();
             Task.Run(delegate
             {
                 foreach (PdfQuality q in order)
@@ -1247,7 +1246,7 @@ namespace VelmeRio
         void ShowSizeMenu()
         {
             ContextMenuStrip m = new ContextMenuStrip { Renderer = new ThemedMenuRenderer(), Font = Theme.Font, ShowCheckMargin = true, ShowImageMargin = false };
-            foreach (PdfQuality q in new[] { PdfQuality.Fast, PdfQuality.Balanced, PdfQuality.Print })
+            foreach (PdfQuality q in new[] { PdfQuality.Small, PdfQuality.Balanced, PdfQuality.Original })
             {
                 long? est = _sizes[(int)q];
                 ToolStripMenuItem mi = new ToolStripMenuItem(Strings.Get("q_" + q.ToString().ToLowerInvariant()) + "   " + (est.HasValue ? "~" + Mb(est.Value) : Strings.Get("size_calc"))) { Checked = (q == _quality), CheckOnClick = false };

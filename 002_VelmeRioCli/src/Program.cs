@@ -8,6 +8,7 @@ using System.Threading;
 using VelmeRio.Core;
 using VelmeRio.Core.Escl;
 using VelmeRio.Core.Ocr;
+using ColorMode = VelmeRio.Core.ColorMode;
 
 namespace VelmeRio.Cli
 {
@@ -133,7 +134,7 @@ namespace VelmeRio.Cli
                 && addr.TrimEnd('/').EndsWith("eSCL", StringComparison.OrdinalIgnoreCase))
                 return addr.TrimEnd('/');
             var d = svc.Escl.Probe(addr);
-            if (d == null) throw new ScanException(ScanErrorKind.NotFound, "no eSCL endpoint at " + addr, null);
+            if (d == null) throw new ScanException(ScanErrorKind.Offline, "no eSCL endpoint at " + addr, null);
             return d.Id;
         }
 
@@ -163,11 +164,11 @@ namespace VelmeRio.Cli
             var set = new ScanSettings
             {
                 Source = Enum<PaperSource>(a.Get("--source") ?? "glass", new Dictionary<string, PaperSource>
-                    { ["glass"] = PaperSource.Flatbed, ["platen"] = PaperSource.Flatbed,
+                    { ["glass"] = PaperSource.Glass, ["platen"] = PaperSource.Glass,
                       ["feeder"] = PaperSource.Feeder, ["adf"] = PaperSource.Feeder, ["duplex"] = PaperSource.Duplex }),
                 Color = Enum<ColorMode>(a.Get("--color") ?? "gray", new Dictionary<string, ColorMode>
-                    { ["color"] = ColorMode.Color, ["colour"] = ColorMode.Color, ["gray"] = ColorMode.Grayscale,
-                      ["grey"] = ColorMode.Grayscale, ["bw"] = ColorMode.Monochrome }),
+                    { ["color"] = ColorMode.Color, ["colour"] = ColorMode.Color, ["gray"] = ColorMode.Gray,
+                      ["grey"] = ColorMode.Gray, ["bw"] = ColorMode.BlackWhite }),
                 Dpi = int.Parse(a.Get("--dpi") ?? "200"),
                 Paper = Enum<PaperSize>(a.Get("--paper") ?? "a4", new Dictionary<string, PaperSize>
                     { ["a4"] = PaperSize.A4, ["letter"] = PaperSize.Letter, ["legal"] = PaperSize.Legal,
@@ -190,7 +191,7 @@ namespace VelmeRio.Cli
                 // several name matches, the first listed device is taken.
                 target = list.FirstOrDefault(d => d.Id.Equals(dev, StringComparison.OrdinalIgnoreCase))
                          ?? list.FirstOrDefault(d => d.Name.IndexOf(dev, StringComparison.OrdinalIgnoreCase) >= 0)
-                         ?? throw new ScanException(ScanErrorKind.NotFound, "no " + backend + " device matching '" + dev + "'", null);
+                         ?? throw new ScanException(ScanErrorKind.Offline, "no " + backend + " device matching '" + dev + "'", null);
             }
             // Pages are collected through the sink as they arrive; the count returned by Scan is
             // only logged.
@@ -213,7 +214,7 @@ namespace VelmeRio.Cli
             {
                 ["original"] = PdfQuality.Original,
                 ["balanced"] = PdfQuality.Balanced,
-                ["small"] = PdfQuality.Smallest
+                ["small"] = PdfQuality.Small
             });
         }
 
@@ -246,7 +247,7 @@ namespace VelmeRio.Cli
         {
             var pages = new List<ScannedPage>();
             var set = new ScanSettings { Dpi = 150 };
-            foreach (var mode in new[] { ColorMode.Color, ColorMode.Grayscale, ColorMode.Monochrome })
+            foreach (var mode in new[] { ColorMode.Color, ColorMode.Gray, ColorMode.BlackWhite })
             {
                 // 1240x1754 at 150 dpi is about 8.27 x 11.69 inches, which is A4.
                 using (var bmp = new Bitmap(1240, 1754))
@@ -282,7 +283,7 @@ namespace VelmeRio.Cli
             foreach (PdfQuality q in System.Enum.GetValues(typeof(PdfQuality)))
                 Log.I("cli", "selftest size " + q + ": estimate " + PdfExport.Estimate(pages, q) / 1024 + " KB");
             // Realistic text page at 300 dpi (a document the size a scan produces): size estimate per level.
-            foreach (var mode in new[] { ColorMode.Color, ColorMode.Grayscale })
+            foreach (var mode in new[] { ColorMode.Color, ColorMode.Gray })
             {
                 // 2480x3508 at 300 dpi is A4 again, at the density a real scan produces.
                 using (var bmp = new Bitmap(2480, 3508))
@@ -305,7 +306,7 @@ namespace VelmeRio.Cli
                         var p = new[] { Imaging.FromBitmap((Bitmap)bmp, mode, 300f, new ScanSettings { Dpi = 300 }, "selftest-scan") };
                         var original = PdfExport.Estimate(p, PdfQuality.Original);
                         var balanced = PdfExport.Estimate(p, PdfQuality.Balanced);
-                        var smallest = PdfExport.Estimate(p, PdfQuality.Smallest);
+                        var smallest = PdfExport.Estimate(p, PdfQuality.Small);
                         // Percentages use integer arithmetic and truncate; with original at 0 this
                         // line would divide by zero.
                         Log.I("cli", $"selftest 300 dpi {mode} A4 page: original {original / 1024} KB, balanced {balanced / 1024} KB ({100 * balanced / original}%), smallest {smallest / 1024} KB ({100 * smallest / original}%)");
@@ -313,7 +314,7 @@ namespace VelmeRio.Cli
                 }
             }
             var smallPath = Path.ChangeExtension(outPath, ".small.pdf");
-            PdfWriter.Save(smallPath, PdfExport.Build(pages, PdfQuality.Smallest, null), null);
+            PdfWriter.Save(smallPath, PdfExport.Build(pages, PdfQuality.Small, null), null);
             // The combined result uses &= so that one failing check does not hide the others and
             // every check still runs.
             ok &= CheckPdf(smallPath, pages.Count);
@@ -336,7 +337,7 @@ namespace VelmeRio.Cli
                         g.DrawString("Suma: 1 234,56 EUR. Apmokėti iki 2026-10-15.", new Font("Times New Roman", 16f),
                             Brushes.Black, 150f, 500f);
                         bmp.SetResolution(300f, 300f);
-                        var page = Imaging.FromBitmap((Bitmap)bmp, ColorMode.Grayscale, 300f,
+                        var page = Imaging.FromBitmap((Bitmap)bmp, ColorMode.Gray, 300f,
                             new ScanSettings { Dpi = 300 }, "selftest-ocr");
                         var ocrPath = Path.ChangeExtension(outPath, ".ocr.pdf");
                         // The OCR PDF goes through the same WritePdf path as a real scan with

@@ -190,7 +190,7 @@ namespace VelmeRio.Core
 
         private static void WriteImage(Out o, int obj, PdfPage p)
         {
-            if (p.Format == EncodedFormat.Jpeg)
+            if (p.Format == PageFormat.Jpeg)
             {
                 int w, h, comps;
                 Imaging.JpegInfo(p.Data, out w, out h, out comps);

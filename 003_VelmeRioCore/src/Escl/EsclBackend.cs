@@ -345,7 +345,7 @@ namespace VelmeRio.Core.Escl {
             using (var reg = ct.Register(delegate { Log.I("escl", "cancel requested"); })) {
                 while (true) {
                     if (ct.IsCancellationRequested) throw new ScanException(ScanErrorKind.Canceled, "canceled by user", null);
-                    sink.OnPhase(pages == 0 ? ScanPhase.Scanning : ScanPhase.Feeding, pages + 1, (int)sw.Elapsed.TotalSeconds);
+                    sink.OnPhase(pages == 0 ? ScanPhase.Scanning : ScanPhase.WaitingForNextPage, pages + 1, (int)sw.Elapsed.TotalSeconds);
 
                     var r = EsclHttp.Send("GET", jobUrl + "/NextDocument", null, 120000, false);
                     if (r.Status == 200) {
@@ -369,7 +369,7 @@ namespace VelmeRio.Core.Escl {
                         // Only connection errors count toward the limit of three; 503 replies rely
                         // on the 180 s idle limit instead.
                         if (r.Status == -1 && ++errors > 3) throw new ScanException(ScanErrorKind.Failed, "NextDocument failed repeatedly: " + r.Error, null);
-                        if (sw.Elapsed.TotalSeconds > 180) throw new ScanException(ScanErrorKind.Feeding, "no document for 180 s; job " + me, null);
+                        if (sw.Elapsed.TotalSeconds > 180) throw new ScanException(ScanErrorKind.Failed, "no document for 180 s; job " + me, null);
                         Thread.Sleep(1500);
                         continue;
                     }

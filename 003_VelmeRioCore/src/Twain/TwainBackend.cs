@@ -80,7 +80,7 @@ namespace VelmeRio.Core.Twain
                 throw session.Error;
             if (pages == 0)
                 throw new ScanException(ct.IsCancellationRequested ? ScanErrorKind.Canceled
-                                                                   : ScanErrorKind.NoImage,
+                                                                   : ScanErrorKind.NoPages,
                                         "no image was transferred");
             Log.I("twain", "scan finished: " + pages + " page(s)");
             return pages;
@@ -461,7 +461,7 @@ namespace VelmeRio.Core.Twain
             }
             SetCap(IcapXResolution, TyFix32, Tw.ToFix32(s.Dpi), "ICAP_XRESOLUTION", s.Dpi.ToString());
             SetCap(IcapYResolution, TyFix32, Tw.ToFix32(s.Dpi), "ICAP_YRESOLUTION", s.Dpi.ToString());
-            bool feeder = s.Source != PaperSource.Flatbed;
+            bool feeder = s.Source != PaperSource.Glass;
             SetCap(CapFeederEnabled, TyBool, feeder ? 1u : 0u, "CAP_FEEDERENABLED", feeder.ToString());
             if (feeder) SetCap(CapAutoFeed, TyBool, 1, "CAP_AUTOFEED", "true");
             SetCap(CapDuplexEnabled, TyBool, s.Source == PaperSource.Duplex ? 1u : 0u,
@@ -541,7 +541,7 @@ namespace VelmeRio.Core.Twain
             {
                 ushort cc = Status(_src);
                 ScanErrorKind kind = ScanErrorKind.Failed;
-                if (cc == CcNoMedia) kind = ScanErrorKind.NoPaper;
+                if (cc == CcNoMedia) kind = ScanErrorKind.FeederEmpty;
                 else if (cc == CcCheckDeviceOnline) kind = ScanErrorKind.Offline;
                 else if (cc == CcPaperJam) kind = ScanErrorKind.PaperJam;
                 throw new ScanException(kind, "MSG_ENABLEDS failed: " + Tw.Rc(rc) + " " + Tw.Cc(cc));
@@ -604,7 +604,7 @@ namespace VelmeRio.Core.Twain
                 short remaining;
                 do
                 {
-                    Sink?.OnPhase(Pages == 0 ? ScanPhase.Transferring : ScanPhase.NextPage, Pages + 1, 0);
+                    Sink?.OnPhase(Pages == 0 ? ScanPhase.Scanning : ScanPhase.WaitingForNextPage, Pages + 1, 0);
                     LogImageInfo();
 
                     IntPtr hp = Marshal.AllocHGlobal(IntPtr.Size);
@@ -653,7 +653,7 @@ namespace VelmeRio.Core.Twain
                     Marshal.FreeHGlobal(pend);
                     _state = remaining == 0 ? StateEnabled : StateXferReady;
                     if (rc == RcFailure && Pages == 0 && Error == null)
-                        Error = new ScanException(cc == CcNoMedia ? ScanErrorKind.NoPaper
+                        Error = new ScanException(cc == CcNoMedia ? ScanErrorKind.FeederEmpty
                                                   : cc == CcPaperJam ? ScanErrorKind.PaperJam
                                                   : ScanErrorKind.Failed,
                                                   "native transfer failed: " + Tw.Cc(cc));

@@ -6,6 +6,8 @@ using System.Runtime.InteropServices;
 namespace VelmeRio.Core.Twain {
     internal static class Native {
         public const uint GHND = 0x0042;
+        public const uint GMEM_MOVEABLE = 0x2;
+        public const uint GMEM_ZEROINIT = 0x40;
         [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode)]
         public static extern IntPtr LoadLibrary(string path);
         [DllImport("kernel32", CharSet = CharSet.Ansi, ExactSpelling = true)]

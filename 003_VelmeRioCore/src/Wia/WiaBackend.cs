@@ -221,13 +221,13 @@ namespace VelmeRio.Core.Wia
                     DumpProps("device", dev.Properties);
 
                     // A driver that rejects one property does not abort the whole scan.
-                    int handling = (s.Source == PaperSource.Flatbed) ? 2
+                    int handling = (s.Source == PaperSource.Glass) ? 2
                                  : (s.Source == PaperSource.Duplex ? 5 : 1);
                     dynamic docCaps = FindProp(dev.Properties, DPS_DOCUMENT_HANDLING_CAPABILITIES);
                     if (docCaps != null)
                         Log.I("wia", "document handling capabilities = " +
                             FlagText((int)docCaps.Value));
-                    else if (s.Source != PaperSource.Flatbed)
+                    else if (s.Source != PaperSource.Glass)
                         Log.W("wia", "device reports no document handling capabilities (no feeder?)");
 
                     SetProp(dev.Properties, DPS_DOCUMENT_HANDLING_SELECT, handling, "DOCUMENT_HANDLING_SELECT");
@@ -271,7 +271,7 @@ namespace VelmeRio.Core.Wia
                     }
                     // The page number passed on is 1-based, giving the page about to be
                     // transferred.
-                    sink.OnPhase(pages == 0 ? ScanPhase.WaitingForPaper : ScanPhase.Transferring,
+                    sink.OnPhase(pages == 0 ? ScanPhase.Scanning : ScanPhase.WaitingForNextPage,
                                  pages + 1, 0);
 
                     // bmp and end are written on the STA thread and read here only after Invoke
@@ -279,7 +279,7 @@ namespace VelmeRio.Core.Wia
                     Bitmap bmp = null; bool end = false;
                     session.Invoke(() =>
                     {
-                        if (s.Source != PaperSource.Flatbed)
+                        if (s.Source != PaperSource.Glass)
                         {
                             dynamic st = FindProp(dev.Properties, DPS_DOCUMENT_HANDLING_STATUS);
                             if (st != null)
@@ -337,7 +337,7 @@ namespace VelmeRio.Core.Wia
                         // total matches delivered pages.
                         pages++;
                     }
-                } while (s.Source != PaperSource.Flatbed);
+                } while (s.Source != PaperSource.Glass);
                 Log.I("wia", "scan finished: " + pages + " page(s)");
             }
             finally
