@@ -429,7 +429,7 @@ namespace VelmeRio.Core.Escl {
 
         static string Absolute(string baseUrl, string location) {
             Uri ab;
-            if (Uri.TryCreate(location, UriKind.Absolute, out ab)) return ab.ToString();
+            if (Uri.TryCreate(location, UriKind.Absolute, out ab) && !ab.IsFile) return ab.ToString(); // Mono reads "/path" as file:///path
             // Relative Location headers are resolved against the base URL, so a leading slash
             // replaces the whole /eSCL path.
             return new Uri(new Uri(baseUrl), location).ToString();
