@@ -539,7 +539,8 @@ namespace VelmeRio
             _cfg.Set("Paper", Math.Max(0, _cbPaper.SelectedIndex));
             _cfg.Set("DriverUi", _btnDriver.Checked); _cfg.Set("PdfQuality", (int)_quality);
             _cfg.Set("Profile", _active == null ? "" : _active.Name);
-            if (CurrentDevice != null) _cfg.Set("LastDevice", DeviceRecord.Serialize(CurrentDevice));
+            // A demo run's sample device is never remembered.
+            if (CurrentDevice != null && !Demo) _cfg.Set("LastDevice", DeviceRecord.Serialize(CurrentDevice));
             _cfg.Save();
         }
 

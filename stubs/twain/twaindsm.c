@@ -203,7 +203,7 @@ static int sheets_fed;
 static int job_sides;              /* pages per sheet: 1, or 2 with duplex */
 static int job_glass;
 static int job_pages_left;         /* pages not yet ended with MSG_ENDXFER, current one included */
-static int job_page_no;            /* number of the page now in transfer (1-based) */
+static int job_page_no;            /* pages handed over so far (the last one's number) */
 static int job_failed;             /* the current page failed (jam) */
 
 static void source_identity(TW_IDENTITY *id)

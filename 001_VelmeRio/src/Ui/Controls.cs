@@ -59,6 +59,8 @@ internal class IconButton : Control
 
     protected override void OnClick(EventArgs e)
     {
+        // A right click opens a menu at most; it is no press.
+        if (e is MouseEventArgs m && m.Button != MouseButtons.Left) return;
         if (Toggle) _checked = !_checked;
         Invalidate();
         base.OnClick(e);
@@ -67,7 +69,8 @@ internal class IconButton : Control
     protected override void OnKeyUp(KeyEventArgs e)
     {
         base.OnKeyUp(e);
-        if (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return) PerformClick();
+        // Ctrl+Enter and the like are the window's shortcuts, not a press of this button.
+        if (e.Modifiers == Keys.None && (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return)) PerformClick();
     }
 
     protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
@@ -151,6 +154,9 @@ internal class Chip : Control
     }
 
     protected override void OnTextChanged(EventArgs e) { Fit(); Invalidate(); base.OnTextChanged(e); }
+    // A right click opens the profile's menu; it must not also apply the profile.
+    protected override void OnClick(EventArgs e) { if (!(e is MouseEventArgs m) || m.Button == MouseButtons.Left) base.OnClick(e); }
+    protected override void OnDoubleClick(EventArgs e) { if (!(e is MouseEventArgs m) || m.Button == MouseButtons.Left) base.OnDoubleClick(e); }
     protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
     protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
     protected override void OnEnabledChanged(EventArgs e) { Invalidate(); base.OnEnabledChanged(e); }

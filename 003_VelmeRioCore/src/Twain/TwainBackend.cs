@@ -757,6 +757,7 @@ namespace VelmeRio.Core.Twain
             finally
             {
                 Log.D("twain", "session closed");
+                _ctx.MainForm = Control.FromHandle(_hwnd) as Form;   // Mono posts WM_QUIT to this form's thread, else to the first UI thread's
                 _ctx.ExitThread();
             }
         }
