@@ -137,8 +137,8 @@ namespace VelmeRio
             _statusTimer.Tick += delegate
             {
                 // Status is polled every 15 s, only while this window is active and nothing is
-                // running.
-                if (Form.ActiveForm == this && !_busy) PollStatus();
+                // running; a demo run never probes its sample device.
+                if (Form.ActiveForm == this && !_busy && !Demo) PollStatus();
             };
             _statusTimer.Start();
 
