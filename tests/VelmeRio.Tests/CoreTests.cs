@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -12,21 +13,28 @@ using VelmeRio.Core.Ocr;
 using Xunit;
 using ColorMode = VelmeRio.Core.ColorMode;
 
-// The programs share static state (Log, Console): tests run one at a time.
+// The tests share static state (Log, the WinForms thread of the first window): they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace VelmeRio.Tests
 {
-    /// <summary>Runs velmerio-cli's own Main in this process and captures what it prints.</summary>
+    /// <summary>Runs velmerio-cli as a user does (mono, in its own process, inheriting this one's
+    ///  environment and network namespace) and returns its exit code and what it printed.</summary>
     internal static class Cli
     {
         public static int Run(out string output, params string[] args)
         {
-            var old = Console.Out;
-            var sw = new StringWriter();
-            Console.SetOut(sw);
-            try { return (int)System.Reflection.Assembly.Load("velmerio-cli").EntryPoint.Invoke(null, new object[] { args }); }
-            finally { Console.SetOut(old); output = sw.ToString(); Log.EchoToConsole = false; }
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "velmerio-cli.exe");
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(psi))
+            {
+                var err = p.StandardError.ReadToEndAsync();
+                output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                output += err.Result;
+                return p.ExitCode;
+            }
         }
 
         public static string TempDir()

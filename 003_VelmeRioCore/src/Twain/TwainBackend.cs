@@ -259,6 +259,7 @@ namespace VelmeRio.Core.Twain
 
         private readonly IntPtr _hwnd;
         private readonly ApplicationContext _ctx;
+        private readonly Thread _thread;   // the STA thread the session lives on
         private IntPtr _app;            // TW_IDENTITY (ours)
         private IntPtr _src;            // TW_IDENTITY (the source)
         private IntPtr _hwndBuf;        // 1 x HWND
@@ -294,6 +295,7 @@ namespace VelmeRio.Core.Twain
         {
             _hwnd = hwnd;
             _ctx = ctx;
+            _thread = Thread.CurrentThread;
         }
 
         // --- DSM entry wrapper with triplet logging ---
@@ -561,6 +563,7 @@ namespace VelmeRio.Core.Twain
         /// </summary>
         public bool PreFilterMessage(ref Message m)
         {
+            if (Thread.CurrentThread != _thread) return false;   // Mono calls every thread's message filters from every thread's loop
             if (_state < StateEnabled || _finished || _inTransfer) return false;
             Marshal.StructureToPtr(new WINMSG
             {
