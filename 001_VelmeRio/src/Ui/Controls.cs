@@ -66,11 +66,11 @@ internal class IconButton : Control
         base.OnClick(e);
     }
 
-    protected override void OnKeyUp(KeyEventArgs e)
+    // On key down: a shortcut the window handles first (Ctrl+Enter, KeyPreview) never gets here.
+    protected override void OnKeyDown(KeyEventArgs e)
     {
-        base.OnKeyUp(e);
-        // Ctrl+Enter and the like are the window's shortcuts, not a press of this button.
-        if (e.Modifiers == Keys.None && (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return)) PerformClick();
+        base.OnKeyDown(e);
+        if (!e.Handled && e.Modifiers == Keys.None && (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return)) PerformClick();
     }
 
     protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
