@@ -61,7 +61,7 @@ namespace VelmeRio.Core
             o.Obj(1, "<< /Type /Catalog /Pages 2 0 R >>");
             o.Obj(2, "<< /Type /Pages /Count " + n + " /Kids [" + kids.ToString().Trim() + "] >>");
             o.Obj(3, "<< /Producer (BELSAVEL Scan " + Log.AppVersion + ") /CreationDate (D:"
-                + DateTime.Now.ToString("yyyyMMddHHmmss") + ") >>");
+                + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ") >>");
 
             for (int k = 0; k < n; k++)
             {

@@ -26,8 +26,9 @@ namespace VelmeRio.Core
             th.SetApartmentState(ApartmentState.STA);
             th.Start();
             var t0 = DateTime.UtcNow;
-            // Poll every 500 ms for completion or timeout.
-            while (!done.Wait(500))
+            // Poll every 500 ms for completion or timeout; a cancelled token throws
+            // OperationCanceledException at once and the stray thread is abandoned.
+            while (!done.Wait(500, ct))
                 if (timeoutSec > 0 && (DateTime.UtcNow - t0).TotalSeconds > timeoutSec)
                 {
                     Log.E("sta", what + " did not return within " + timeoutSec + " s - the driver appears to be hung. Restart the app before using this scanner again.");

@@ -3,8 +3,9 @@
  *
  * It stands in for the few Windows API calls the program makes through [DllImport("kernel32")]
  * and [DllImport("kernel32.dll")]: TesseractOcr checks and loads its libraries with LoadLibrary,
- * the TWAIN code loads TWAINDSM.dll with LoadLibrary/GetProcAddress and exchanges memory blocks
- * with the Data Source Manager through GlobalAlloc/GlobalLock/GlobalUnlock/GlobalFree/GlobalSize.
+ * the TWAIN code loads TWAINDSM.dll with LoadLibrary/GetProcAddress (FreeLibrary when it lacks
+ * DSM_Entry) and exchanges memory blocks with the Data Source Manager through
+ * GlobalAlloc/GlobalLock/GlobalUnlock/GlobalFree/GlobalSize.
  * The build (stubs/Makefile) compiles it with the machine's compiler into libkernel32.so (soname
  * libkernel32.so) next to each program, together with VelmeRio.Core.dll.config, whose <dllmap>
  * sends both "kernel32" and "kernel32.dll" imports of VelmeRio.Core.dll to it. Other native
@@ -18,6 +19,7 @@
  * after a SetLastError=true call: 126 (ERROR_MOD_NOT_FOUND) when the file does not exist, 193
  * (ERROR_BAD_EXE_FORMAT) when it exists but cannot be loaded.
  * GetProcAddress: dlsym on the handle LoadLibrary returned; NULL when the name is not exported.
+ * FreeLibrary: dlclose that handle; nonzero on success.
  *
  * Global memory handles: an HGLOBAL here is simply the address of the block's data, whatever the
  * flags (GMEM_FIXED or GMEM_MOVEABLE; blocks never move). Each block is one heap allocation with a
@@ -102,6 +104,11 @@ void *GetProcAddress(void *module, const char *name)
 {
     if (!module || !name) return NULL;
     return dlsym(module, name);
+}
+
+int FreeLibrary(void *module)
+{
+    return module && dlclose(module) == 0;
 }
 
 static struct block *block_of(void *h)

@@ -254,5 +254,17 @@ namespace VelmeRio.Tests
             Assert.Equal("Escl:abcd", new ScanDevice { Backend = BackendKind.Escl, Id = "http://x/eSCL", Uuid = "abcd" }.Key);
             Assert.Equal("Twain:Scanner A", new ScanDevice { Backend = BackendKind.Twain, Id = "Scanner A" }.Key);
         }
+
+        /// <summary>A driver call that blocks (the WIA backend's calls run this way) is left behind once the caller cancels.</summary>
+        [Fact]
+        public void StaRunner_stops_waiting_for_a_blocked_call_when_cancelled()
+        {
+            using (var cts = new System.Threading.CancellationTokenSource(300))
+            using (var release = new System.Threading.ManualResetEventSlim())
+            {
+                Assert.Throws<OperationCanceledException>(() => StaRunner.Run(() => release.Wait(10000), 0, "blocked call", cts.Token));
+                release.Set();
+            }
+        }
     }
 }

@@ -34,6 +34,18 @@ namespace VelmeRio.Tests
             }
         }
 
+        [Fact]
+        public void An_added_address_whose_host_begins_a_discovered_host_is_still_probed()
+        {
+            using (var found = Device.Start("--mdns", "on", "--ip", "127.0.0.12", "--uuid", Uuid))
+            using (var added = Device.Start("--ip", "127.0.0.1", "--uuid", "urn:uuid:00000000-0000-0000-0000-000000000002"))
+            {
+                var b = new EsclBackend { MdnsTimeoutMs = 1500 };
+                b.ManualAddresses.Add(added.Addr());
+                Assert.Equal(new[] { found.Root(), added.Root() }, b.ListDevices().Select(d => d.Id));
+            }
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

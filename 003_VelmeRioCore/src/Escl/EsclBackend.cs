@@ -59,9 +59,9 @@ namespace VelmeRio.Core.Escl {
                 }
             } catch (Exception e) { Log.W("escl", "mDNS discovery failed: " + e.Message); }
             foreach (var addr in ManualAddresses.ToList()) {
-                // A manual address whose host already appears in a discovered service URL is
+                // A manual address whose host is the host of a discovered service URL is
                 // skipped, so mDNS results win over hand-given addresses for the same host.
-                if (list.Any(delegate(ScanDevice r) { return r.Id.IndexOf(HostOf(addr), StringComparison.OrdinalIgnoreCase) >= 0; })) continue;
+                if (list.Any(delegate(ScanDevice r) { return string.Equals(HostOf(r.Id), HostOf(addr), StringComparison.OrdinalIgnoreCase); })) continue;
                 var d = Probe(addr);
                 // The UUID check catches a device that mDNS found under a different address;
                 // devices without a UUID never match, so they can be listed twice.

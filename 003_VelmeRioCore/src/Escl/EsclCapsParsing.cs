@@ -90,8 +90,9 @@ namespace VelmeRio.Core.Escl {
             foreach (var j in d.Descendants().Where(e => e.Name.LocalName == "JobInfo")) {
                 var ji = new EsclJobInfo { Uri = get(j, "JobUri"), State = get(j, "JobState"),
                     Reasons = string.Join(",", j.Descendants().Where(e => e.Name.LocalName == "JobStateReason").Select(e => e.Value.Trim())) };
-                int.TryParse(get(j, "Age"), out ji.Age);
-                int.TryParse(get(j, "ImagesCompleted"), out ji.ImagesCompleted);
+                int n;
+                if (int.TryParse(get(j, "Age"), out n)) ji.Age = n;
+                if (int.TryParse(get(j, "ImagesCompleted"), out n)) ji.ImagesCompleted = n;
                 s.Jobs.Add(ji);
             }
             return s;

@@ -42,14 +42,15 @@ namespace VelmeRio.Core.Escl {
             byte[] query = BuildQuery(Types);
             var group = new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353);
             foreach (var ip in LocalIPv4()) {
+                UdpClient s = null;
                 try {
-                    var s = new UdpClient(new IPEndPoint(ip, 0));
+                    s = new UdpClient(new IPEndPoint(ip, 0));
                     s.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, ip.GetAddressBytes());
                     s.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 255);
                     s.Send(query, query.Length, group);
                     socks.Add(s);
                     Log.D("mdns", "query sent from " + ip + ":" + ((IPEndPoint)s.Client.LocalEndPoint).Port);
-                } catch (Exception ex) { Log.D("mdns", "interface " + ip + ": " + ex.Message); }
+                } catch (Exception ex) { if (s != null) s.Close(); Log.D("mdns", "interface " + ip + ": " + ex.Message); }
             }
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs), resend = end.AddMilliseconds(-timeoutMs / 2);
             bool resent = false;

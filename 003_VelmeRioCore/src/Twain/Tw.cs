@@ -294,7 +294,7 @@ namespace VelmeRio.Core.Twain
                     IntPtr h = Native.LoadLibrary(p);
                     if (h == IntPtr.Zero) { Log.W("twain", "LoadLibrary failed for " + p + " (error " + System.Runtime.InteropServices.Marshal.GetLastWin32Error() + ")"); continue; }
                     IntPtr f = Native.GetProcAddress(h, "DSM_Entry");
-                    if (f == IntPtr.Zero) { Log.W("twain", "no DSM_Entry export in " + p); continue; }
+                    if (f == IntPtr.Zero) { Log.W("twain", "no DSM_Entry export in " + p); Native.FreeLibrary(h); continue; }
                     Entry = (DsmEntryProc)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(f, typeof(DsmEntryProc));
                     Path = p;
                     // IsNew is false only when the legacy twain_32.dll was the one loaded.

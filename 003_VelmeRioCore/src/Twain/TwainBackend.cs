@@ -760,6 +760,7 @@ namespace VelmeRio.Core.Twain
             finally
             {
                 Log.D("twain", "session closed");
+                foreach (var buf in new[] { _app, _src, _hwndBuf, _msgBuf, _evtBuf, _ui }) Marshal.FreeHGlobal(buf);
                 _ctx.MainForm = Control.FromHandle(_hwnd) as Form;   // Mono posts WM_QUIT to this form's thread, else to the first UI thread's
                 _ctx.ExitThread();
             }

@@ -12,6 +12,7 @@ namespace VelmeRio.Core.Twain {
         public static extern IntPtr LoadLibrary(string path);
         [DllImport("kernel32", CharSet = CharSet.Ansi, ExactSpelling = true)]
         public static extern IntPtr GetProcAddress(IntPtr h, string name);
+        [DllImport("kernel32")] public static extern bool FreeLibrary(IntPtr h);
         [DllImport("kernel32.dll")] public static extern IntPtr GlobalAlloc(uint flags, UIntPtr bytes);
         [DllImport("kernel32.dll")] public static extern IntPtr GlobalLock(IntPtr h);
         [DllImport("kernel32.dll")] public static extern bool GlobalUnlock(IntPtr h);
