@@ -125,7 +125,8 @@ namespace VelmeRio
             // the active profile up in _profiles by name. ApplyTexts comes before Restyle and
             // fills the fourth paper entry and all tips.
             LoadProfiles(); LoadCurrentSettings(); LoadRememberedDevice(); ApplyTexts(); Restyle();
-            CheckOcr();
+            // The OCR check posts its result to this window, so it starts once the handle exists.
+            HandleCreated += delegate { CheckOcr(); };
 
             // The session so far is shown first. Lines containing " DBG " count as debug and are
             // hidden unless verbose is on.

@@ -216,6 +216,21 @@ namespace VelmeRio.Tests
             }
         }
 
+        /// <summary>The OCR check can end before the window has its handle; its result must still reach the window.</summary>
+        [Fact]
+        public void OcrCheckReachesAWindowWhoseHandleComesLater()
+        {
+            UseTempSettings();
+            using (var f = new MainForm())
+            {
+                System.Threading.Thread.Sleep(3000);
+                var unused = f.Handle;
+                var ready = typeof(MainForm).GetField("_ocrReady", BindingFlags.Instance | BindingFlags.NonPublic);
+                for (var t0 = DateTime.UtcNow; !(bool)ready.GetValue(f) && DateTime.UtcNow - t0 < TimeSpan.FromSeconds(20); ) Application.DoEvents();
+                Assert.True((bool)ready.GetValue(f));
+            }
+        }
+
         /// <summary>Pages as the scan brings them, then select, move, rotate, remove, and the PDF of what is left.</summary>
         [Fact]
         public void PageOperationsShapeTheSavedPdf()

@@ -286,11 +286,12 @@ namespace VelmeRio.Ui
         }
         public static string Ask(IWin32Window owner, string title, string prompt, string initial, string okWords, string okIcon, string cancelWords)
         {
+            using (var boxFont = new Font("Segoe UI", 10.5f))
             using (var f = Shell(title))
             {
                 var layout = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill, BackColor = Theme.Surface };
                 var lbl = new Label { Text = prompt, AutoSize = true, Margin = new Padding(0, 0, 0, 8), ForeColor = Theme.TextMuted, MaximumSize = new Size(420, 0) };
-                var box = new TextBox { Width = 420, Text = initial ?? "", BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 10.5f), BackColor = Theme.Over(Theme.SurfaceRaised, Theme.Surface), ForeColor = Theme.Text };
+                var box = new TextBox { Width = 420, Text = initial ?? "", BorderStyle = BorderStyle.FixedSingle, Font = boxFont, BackColor = Theme.Over(Theme.SurfaceRaised, Theme.Surface), ForeColor = Theme.Text };
                 var ok = new IconButton(okIcon, okWords) { Primary = true };
                 var no = new IconButton("x", cancelWords);
                 layout.Controls.Add(lbl);
