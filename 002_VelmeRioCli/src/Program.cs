@@ -256,10 +256,12 @@ namespace VelmeRio.Cli
                     {
                         g.Clear(Color.White);
                         g.FillRectangle(Brushes.SteelBlue, 100, 100, 1040, 180);
-                        g.DrawString("BELSAVEL Scan self-test - " + mode, new Font("Segoe UI", 40f), Brushes.Black, 100f, 330f);
-                        for (var i = 0; i < 20; i++)
-                            g.DrawString("Line " + (i + 1) + ": Ąčęėįšųūž the quick brown fox 0123456789",
-                                new Font("Segoe UI", 18f), Brushes.DimGray, 100f, 460 + i * 55);
+                        using (var f = new Font("Segoe UI", 40f))
+                            g.DrawString("BELSAVEL Scan self-test - " + mode, f, Brushes.Black, 100f, 330f);
+                        using (var f = new Font("Segoe UI", 18f))
+                            for (var i = 0; i < 20; i++)
+                                g.DrawString("Line " + (i + 1) + ": Ąčęėįšųūž the quick brown fox 0123456789",
+                                    f, Brushes.DimGray, 100f, 460 + i * 55);
                         g.FillEllipse(Brushes.OrangeRed, 900, 1500, 200, 200);
                         // The resolution is set inside the Graphics block, before conversion, so
                         // the page carries 150 dpi.
@@ -297,7 +299,8 @@ namespace VelmeRio.Cli
                         using (var speck = new SolidBrush(Color.FromArgb(18, 120, 110, 90)))
                             for (var i = 0; i < 60000; i++)         // paper grain: scans are never flat white
                                 g.FillRectangle(speck, rnd.Next(2480), rnd.Next(3508), 2, 2);
-                        g.FillRectangle(new SolidBrush(Color.FromArgb(40, 90, 160)), 240, 90, 600, 105);
+                        using (var band = new SolidBrush(Color.FromArgb(40, 90, 160)))
+                            g.FillRectangle(band, 240, 90, 600, 105);
                         using (var f = new Font("Times New Roman", 11f))
                             for (var y = 240; y < 3300; y += 60)
                                 g.DrawString("Sutarties sąlygos " + y + ": šalys susitarė dėl įmokų ir terminų, žr. priedą Nr. 3.",
@@ -330,12 +333,12 @@ namespace VelmeRio.Cli
                     {
                         g.Clear(Color.White);
                         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-                        g.DrawString("SĄSKAITA FAKTŪRA Nr. BELSAVEL-2026-0917", new Font("Arial", 22f, FontStyle.Bold),
-                            Brushes.Black, 150f, 150f);
-                        g.DrawString("Šiaulių įmonė užsakė žąsų ir ąžuolinių dėžių", new Font("Arial", 16f),
-                            Brushes.Black, 150f, 350f);
-                        g.DrawString("Suma: 1 234,56 EUR. Apmokėti iki 2026-10-15.", new Font("Times New Roman", 16f),
-                            Brushes.Black, 150f, 500f);
+                        using (var f = new Font("Arial", 22f, FontStyle.Bold))
+                            g.DrawString("SĄSKAITA FAKTŪRA Nr. BELSAVEL-2026-0917", f, Brushes.Black, 150f, 150f);
+                        using (var f = new Font("Arial", 16f))
+                            g.DrawString("Šiaulių įmonė užsakė žąsų ir ąžuolinių dėžių", f, Brushes.Black, 150f, 350f);
+                        using (var f = new Font("Times New Roman", 16f))
+                            g.DrawString("Suma: 1 234,56 EUR. Apmokėti iki 2026-10-15.", f, Brushes.Black, 150f, 500f);
                         bmp.SetResolution(300f, 300f);
                         var page = Imaging.FromBitmap((Bitmap)bmp, ColorMode.Gray, 300f,
                             new ScanSettings { Dpi = 300 }, "selftest-ocr");
